@@ -1,0 +1,7 @@
+namespace BelmeRel
+{
+    public partial class Logout
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}
