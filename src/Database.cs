@@ -1,9 +1,10 @@
+using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
 
 public static class Database
 {
-    private static string ConnectionString = "Data Source=sql.example;Initial Catalog=Sirius;User id=sirius;Password=<database-password>;";
+    private static string ConnectionString = ConfigurationManager.ConnectionStrings["Sirius"].ConnectionString;
 
     // User Registration
     public static string RegisterUser(string Username, string Password, string Email, string Salt)
