@@ -441,7 +441,7 @@ namespace BelmeRel
             
             if (Context.ConnectionId == ConnectID)
             {
-                string SHA = Security.CreateSHAHash(Database.GetUserID(Username) + Username, "SALT_PLACEHOLDER");
+                string SHA = Security.CreateSHAHash(Database.GetUserID(Username) + Username, "<cookie-id-salt>");
                 var regex = new Regex("(?:[^a-z0-9 ]|(?<=['\"])s)", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
                 SHA = regex.Replace(SHA, String.Empty);
                 if (ShoutID.Contains(SHA) || Database.GetUserMembership(Username) == "Owner")
