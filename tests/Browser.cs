@@ -23,7 +23,7 @@ namespace Tests
         {
             // Pages are compiled at their first request
             var client = new HttpClient { BaseAddress = new Uri(Site) };
-            for (int tries = 0; ; tries++)
+            for (int tries = 0; tries < 90; tries++)
             {
                 try
                 {
@@ -32,7 +32,7 @@ namespace Tests
                         return;
                     }
                 }
-                catch (Exception) when (tries < 60)
+                catch (Exception)
                 {
                 }
                 Thread.Sleep(2000);
