@@ -95,7 +95,6 @@ namespace Microsoft.Owin.Host.SystemWeb
             {
                 case "negotiate":
                     token = Guid.NewGuid().ToString();
-                    All[token] = new Connection();
                     json = JsonConvert.SerializeObject(new
                     {
                         Url = OwinHttpModule.SignalRPath.TrimEnd('/'),
