@@ -22,19 +22,12 @@ mariadb -e "CREATE DATABASE IF NOT EXISTS Sirius;
 mariadb Sirius < src/Sirius.sql
 
 mkdir -p .run
-restart()
-{
-    name=$1
-    shift
-    if [ -f ".run/$name.pid" ]; then
-        kill "$(cat ".run/$name.pid")" 2> /dev/null || true
-        sleep 1
-    fi
-    nohup "$@" > ".run/$name.log" 2>&1 &
-    echo $! > ".run/$name.pid"
-}
-restart sqlserver dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll
-restart site fastcgi-mono-server4 /applications=/:"$root/src" /socket=tcp:127.0.0.1:9000
+# what an earlier start left running, from this checkout or another
+pkill -f SqlServer.dll || true
+pkill -f fastcgi-mono-server4.exe || true
+sleep 1
+nohup dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll > .run/sqlserver.log 2>&1 &
+nohup fastcgi-mono-server4 /applications=/:"$root/src" /socket=tcp:127.0.0.1:9000 > .run/site.log 2>&1 &
 
 cat > /etc/nginx/conf.d/belmerel.conf <<CONF
 server {

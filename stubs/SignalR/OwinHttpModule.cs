@@ -77,6 +77,7 @@ namespace Microsoft.Owin.Host.SystemWeb
         public readonly List<string> Messages = new List<string>();
         public int MessageId;
         public int Polls;
+        public bool Aborted;
         public DateTime LastSeen = DateTime.UtcNow;
     }
 
@@ -149,7 +150,7 @@ namespace Microsoft.Owin.Host.SystemWeb
             lock (connection)
             {
                 connection.Polls++;
-                if (!connecting && connection.Messages.Count == 0)
+                if (!connecting && !connection.Aborted && connection.Messages.Count == 0)
                 {
                     Monitor.Wait(connection, PollSeconds * 1000);
                 }
@@ -227,10 +228,11 @@ namespace Microsoft.Owin.Host.SystemWeb
         private static void Disconnect(string token, bool stopCalled)
         {
             Connection connection;
-            if (token != null && All.TryRemove(token, out connection))
+            if (token != null && All.TryGetValue(token, out connection) && !connection.Aborted)
             {
                 lock (connection)
                 {
+                    connection.Aborted = true;
                     Monitor.PulseAll(connection);
                 }
                 foreach (Type hubType in FindHubTypes())
@@ -240,7 +242,8 @@ namespace Microsoft.Owin.Host.SystemWeb
             }
         }
 
-        // A client that has not polled within the disconnect timeout has gone
+        // A client that has not polled within the disconnect timeout has gone; an aborted one is kept till then,
+        // so that a poll still on its way answers at once
         public static void DisconnectIdle(object state)
         {
             foreach (KeyValuePair<string, Connection> pair in All.Where(p => p.Value.Polls == 0 && p.Value.LastSeen < DateTime.UtcNow.AddSeconds(-DisconnectSeconds)))
@@ -252,6 +255,7 @@ namespace Microsoft.Owin.Host.SystemWeb
                 catch (Exception)
                 {
                 }
+                All.TryRemove(pair.Key, out _);
             }
         }
     }
