@@ -29,6 +29,10 @@ namespace BelmeRel
 
         public void Connect(string userName, string userID)
         {
+            if (userID != Default.RemoveSpecialCharacters(Security.CreateSHAHash(Database.GetUserID(userName) + userName, "<cookie-id-salt>")))
+            {
+                return;
+            }
             var id = Context.ConnectionId;
             string userRank;
             switch (Database.GetUserMembership(userName))
@@ -53,43 +57,49 @@ namespace BelmeRel
                     break;
             }
 
-            if (ConnectedUsers.Count(x => x.ConnectionID == id) == 0)
+            lock (ConnectedUsers)
             {
-                if (ConnectedUsers.Count(x => x.UserName.ToLower() == userName.ToLower()) == 0)
+                if (ConnectedUsers.Count(x => x.ConnectionID == id) == 0)
                 {
+                    if (ConnectedUsers.Count(x => x.UserName.ToLower() == userName.ToLower()) == 0)
+                    {
                     
-                    ConnectedUsers.Add(new UserDetail { ConnectionID = id, UserName = userName, UserColor = userRank, Membership= Database.GetUserMembership(userName)});
-                    // send to caller
-                    Clients.Caller.onConnected(id, userName, ConnectedUsers, CurrentMessage);
+                        ConnectedUsers.Add(new UserDetail { ConnectionID = id, UserName = userName, UserColor = userRank, Membership= Database.GetUserMembership(userName)});
+                        // send to caller
+                        Clients.Caller.onConnected(id, userName, ConnectedUsers, CurrentMessage);
 
-                    // send to all except caller client
-                    Clients.AllExcept(id).onNewUserConnected(id, userName, userRank, Database.GetUserMembership(userName));
-                }
-                else
-                {
-                    var conID = ConnectedUsers.FirstOrDefault(x => x.UserName.ToLower() == userName.ToLower()).ConnectionID;
-                    Clients.Client(conID).redirectClient("Logout.aspx");
+                        // send to all except caller client
+                        Clients.AllExcept(id).onNewUserConnected(id, userName, userRank, Database.GetUserMembership(userName));
+                    }
+                    else
+                    {
+                        var conID = ConnectedUsers.FirstOrDefault(x => x.UserName.ToLower() == userName.ToLower()).ConnectionID;
+                        Clients.Client(conID).redirectClient("Logout.aspx");
 
-                    ConnectedUsers.Add(new UserDetail { ConnectionID = id, UserName = userName, UserColor = userRank });
-                    // send to caller
-                    Clients.Caller.onConnected(id, userName, ConnectedUsers, CurrentMessage);
+                        ConnectedUsers.Add(new UserDetail { ConnectionID = id, UserName = userName, UserColor = userRank });
+                        // send to caller
+                        Clients.Caller.onConnected(id, userName, ConnectedUsers, CurrentMessage);
 
-                    // send to all except caller client
-                    Clients.AllExcept(id).onNewUserConnected(id, userName, userRank, Database.GetUserMembership(userName));
+                        // send to all except caller client
+                        Clients.AllExcept(id).onNewUserConnected(id, userName, userRank, Database.GetUserMembership(userName));
+                    }
                 }
             }
         }
 
         public override System.Threading.Tasks.Task OnDisconnected(bool UserDisconnected)
         {
-            var item = ConnectedUsers.FirstOrDefault(x => x.ConnectionID == Context.ConnectionId);
-
-            if (item != null)
+            lock (ConnectedUsers)
             {
-                ConnectedUsers.Remove(item);
+                var item = ConnectedUsers.FirstOrDefault(x => x.ConnectionID == Context.ConnectionId);
 
-                var id = Context.ConnectionId;
-                Clients.All.onUserDisconnected(id, ConnectedUsers);
+                if (item != null)
+                {
+                    ConnectedUsers.Remove(item);
+
+                    var id = Context.ConnectionId;
+                    Clients.All.onUserDisconnected(id, ConnectedUsers);
+                }
             }
 
             return base.OnDisconnected(UserDisconnected);
@@ -101,326 +111,330 @@ namespace BelmeRel
             System.Random rnd = new System.Random();
             var ShoutID = userID + rnd.Next(0, 9999);
 
-            //User Color
-            string UserColor;
-            var item = ConnectedUsers.FirstOrDefault(x => x.ConnectionID == Context.ConnectionId).UserColor;
-            UserColor = item;
-
-            //stamp for time
-            var TimeStamp = DateTime.Now.ToString("HH:mm");
-            #region commands
-
-            //Powerus commands
-            if (message.ToLower() == "/logout")
+            lock (ConnectedUsers)
             {
-                Clients.Caller.redirectClient("Logout.aspx");
-            }
-            else if (message == "/commands")
-            {
-                Clients.Client(Context.ConnectionId).messageReceived("User Commands", "ServerMessage", NonColor, "/logout, /commands", TimeStamp);
-                Clients.Client(Context.ConnectionId).messageReceived("Premium Commands", "ServerMessage", PremColor, "None", TimeStamp);
-                Clients.Client(Context.ConnectionId).messageReceived("Moderator Commands", "ServerMessage", ModColor, "/prune User, /silencer User, /unsilence User, /ban User, /unban User", TimeStamp);
-                Clients.Client(Context.ConnectionId).messageReceived("Administrator Commands", "ServerMessage", AdminColor, "/membership User;Rank, /clear, /say User;Message, /anne", TimeStamp);
-                Clients.Client(Context.ConnectionId).messageReceived("Owner Commands", "ServerMessage", OwnerColor, "None", TimeStamp);
-                Clients.Client(Context.ConnectionId).messageReceived("SIRIUS", "ServerMessage", "red", "<h1 style='text-align: center;color: red;'><img src='http://i.imgur.com/VVnHBvm.png'></img>SIRIUS COMMANDS<img src='http://i.imgur.com/VVnHBvm.png'></img></h1>", "");
+                //User Color
+                string UserColor;
+                var item = ConnectedUsers.FirstOrDefault(x => x.ConnectionID == Context.ConnectionId).UserColor;
+                UserColor = item;
+                userName = ConnectedUsers.FirstOrDefault(x => x.ConnectionID == Context.ConnectionId).UserName;
 
-            }
-            else
-            {
-                // /prune <User>
-                //Pruning a user deletes ALL of their shouts
-                if (message.StartsWith("/prune "))
+                //stamp for time
+                var TimeStamp = DateTime.Now.ToString("HH:mm");
+                #region commands
+
+                //Powerus commands
+                if (message.ToLower() == "/logout")
                 {
-                    if (Database.GetUserMembership(userName) == "Owner" || Database.GetUserMembership(userName) == "Administrator" || Database.GetUserMembership(userName) == "Moderator")
-                    {
-                        string victim = message.Remove(0, 7);
-
-                         //check if the user exist
-                        try
-                        {
-                            if (CurrentMessage.FirstOrDefault(x => x.UserName.ToLower() == victim.ToLower()).UserName.ToLower() != victim.ToLower())
-                            {
-                                return;
-                            }
-                        }
-                        catch (Exception)
-                        {
-                            Clients.Caller.messageReceived("ERROR", "ErrorMessage", "red", "User "+victim+" has no shouts or does not exist", TimeStamp);
-                            return;
-                        }
-                        var broadcastList = CurrentMessage.Where(x => x.UserName.ToLower() == victim.ToLower());
-                        foreach (MessageDetail messageToPrune in broadcastList)
-                        {
-                            Clients.All.pruneShouts(messageToPrune.ShoutID);
-                        }
-                        CurrentMessage.RemoveAll(x => x.UserName.ToLower() == victim.ToLower());
-                        AddMessageinCache("SERVER", "ServerMessage", "red", userName + " has cleared all of " + victim + "'s shouts", TimeStamp);
-                        Clients.All.messageReceived("SERVER", "ServerMessage", "red", userName + " has cleared all of " + victim + "'s shouts", TimeStamp);
-                        return;
-                    }
+                    Clients.Caller.redirectClient("Logout.aspx");
                 }
-
-                // /silence <User>
-                if (message.StartsWith("/silence "))
+                else if (message == "/commands")
                 {
-                    if (Database.GetUserMembership(userName) == "Owner" || Database.GetUserMembership(userName) == "Administrator" || Database.GetUserMembership(userName) == "Moderator")
-                    {
-                        string victim = message.Remove(0, 9);
+                    Clients.Client(Context.ConnectionId).messageReceived("User Commands", "ServerMessage", NonColor, "/logout, /commands", TimeStamp);
+                    Clients.Client(Context.ConnectionId).messageReceived("Premium Commands", "ServerMessage", PremColor, "None", TimeStamp);
+                    Clients.Client(Context.ConnectionId).messageReceived("Moderator Commands", "ServerMessage", ModColor, "/prune User, /silencer User, /unsilence User, /ban User, /unban User", TimeStamp);
+                    Clients.Client(Context.ConnectionId).messageReceived("Administrator Commands", "ServerMessage", AdminColor, "/membership User;Rank, /clear, /say User;Message, /anne", TimeStamp);
+                    Clients.Client(Context.ConnectionId).messageReceived("Owner Commands", "ServerMessage", OwnerColor, "None", TimeStamp);
+                    Clients.Client(Context.ConnectionId).messageReceived("SIRIUS", "ServerMessage", "red", "<h1 style='text-align: center;color: red;'><img src='http://i.imgur.com/VVnHBvm.png'></img>SIRIUS COMMANDS<img src='http://i.imgur.com/VVnHBvm.png'></img></h1>", "");
 
-
-                        if (victim.ToLower() == "siteowner")
-                        {
-                            return;
-                        }
-                        if (Database.GetUserMembership(victim) == "Owner" || Database.GetUserMembership(victim) == "Administrator")
-                        {
-                            return;
-                        }
-                        if (Database.CheckSilence(victim) == "1")
-                        {
-                            Clients.Caller.messageReceived("ERROR", "ErrorMessage", "red", victim + " is already silenced", TimeStamp);
-                        }
-                        else if (Database.SilenceUser(victim, 1) == "1")
-                        {
-                            Clients.Caller.messageReceived("ERROR", "ErrorMessage", "red", victim + " does not exist", TimeStamp);
-                        }
-                        else
-                        {
-                            AddMessageinCache("SERVER", "ServerMessage", "red", userName + " has silenced the user " + victim, TimeStamp);
-                            Clients.All.messageReceived("SERVER", "ServerMessage", "red", userName + " has silenced the user " + victim, TimeStamp);
-                        }
-                    }
                 }
-
-                else if (message.StartsWith("/unsilence "))
-                {
-                    if (Database.GetUserMembership(userName) == "Owner" || Database.GetUserMembership(userName) == "Administrator" || Database.GetUserMembership(userName) == "Moderator")
-                    {
-                        string victim = message.Remove(0, 11);
-                        if (Database.GetUserMembership(victim) == "Owner" || Database.GetUserMembership(victim) == "Administrator")
-                        {
-                            return;
-                        }
-                        if (Database.CheckSilence(victim) == "0")
-                        {
-                            Clients.Caller.messageReceived("ERROR", "ErrorMessage", "red", victim + " is not silenced", TimeStamp);
-                        }
-                        else if (Database.SilenceUser(victim, 1) == "1")
-                        {
-                            Clients.Caller.messageReceived("ERROR", "ErrorMessage", "red", victim + " does not exist", TimeStamp);
-                        }
-                        else
-                        {
-                            Database.SilenceUser(victim, 0);
-                            AddMessageinCache("SERVER", "ServerMessage", "red", userName + " has unsilenced the user " + victim, TimeStamp);
-                            Clients.All.messageReceived("SERVER", "ServerMessage", "red", userName + " has unsilenced the user " + victim, TimeStamp);
-                        }
-                    }
-                }
-
-                // /ban <User>
-                else if (message.StartsWith("/ban "))
-                {
-                    if (Database.GetUserMembership(userName) == "Owner" || Database.GetUserMembership(userName) == "Administrator" || Database.GetUserMembership(userName) == "Moderator")
-                    {
-                        string victim = message.Remove(0, 5);
-
-                        if (victim.ToLower() == "siteowner")
-                        {
-                            return;
-                        }
-                        if (Database.GetUserMembership(victim) == "Owner" || Database.GetUserMembership(victim) == "Administrator")
-                        {
-                            return;
-                        }
-
-
-                        if (Database.CheckBan(victim) == "1")
-                        {
-                            Clients.Caller.messageReceived("ERROR", "ErrorMessage", "red", victim + " is already banned", TimeStamp);
-                        }
-                        else if (Database.BanUser(victim, 1) == "1")
-                        {
-                            Clients.Caller.messageReceived("ERROR", "ErrorMessage", "red", victim + " does not exist", TimeStamp);
-                        }
-                        else
-                        {
-                            Database.BanUser(victim, 1);
-                            AddMessageinCache("SERVER", "ServerMessage", "red", userName + " has banned the user " + victim, TimeStamp);
-                            Clients.All.messageReceived("SERVER", "ServerMessage", "red", userName + " has banned the user " + victim, TimeStamp);
-                            Clients.Client(ConnectedUsers.FirstOrDefault(x => x.UserName.ToLower() == victim.ToLower()).ConnectionID).redirectClient("/Logout.aspx");
-                        }
-                    }
-                }
-
-                // /unban <User>
-                else if (message.StartsWith("/unban "))
-                {
-                    if (Database.GetUserMembership(userName) == "Owner" || Database.GetUserMembership(userName) == "Administrator" || Database.GetUserMembership(userName) == "Moderator")
-                    {
-                        string victim = message.Remove(0, 7);
-                        if (Database.GetUserMembership(victim) == "Owner" || Database.GetUserMembership(victim) == "Administrator")
-                        {
-                            return;
-                        }
-                        if (Database.CheckBan(victim) == "0")
-                        {
-                            Clients.Caller.messageReceived("ERROR", "ErrorMessage", "red", victim + " is not banned", TimeStamp);
-                        }
-                        else if (Database.BanUser(victim, 1) == "1")
-                        {
-                            Clients.Caller.messageReceived("ERROR", "ErrorMessage", "red", victim + " does not exist", TimeStamp);
-                        }
-                        else
-                        {
-                            // unbans the user
-                            Database.BanUser(victim, 0);
-                            AddMessageinCache("SERVER", "ServerMessage", "red", userName + " has unbanned the user " + victim, TimeStamp);
-                            Clients.All.messageReceived("SERVER", "ServerMessage", "red", userName + " has unbanned the user " + victim, TimeStamp);
-                        }
-                    }
-                }
-
-                //Change a users rank
-                else if (message.StartsWith("/membership "))
-                {
-                    if (Database.GetUserMembership(userName) == "Owner" || Database.GetUserMembership(userName) == "Administrator" || userName.ToLower() == "siteowner")
-                    {
-                        string Info = message.Remove(0, 12);
-                        string Victim = Info.Split(';')[0];
-                        string Rank = Info.Split(';')[1];
-                        string id = "";
-
-                        if (userName.ToLower() == "siteowner")
-                        {
-                            Database.SetUserMembership(Victim, Rank);
-                            id = ConnectedUsers.FirstOrDefault(x => x.UserName.ToLower() == Victim.ToLower()).ConnectionID;
-                            Clients.Client(id).refreshClient();
-                        }
-                        else
-                        {
-                            if (Victim.ToLower() == "siteowner" && userName.ToLower() != "siteowner")
-                            {
-                                return;
-                            }
-                            if (Rank.ToLower() == "owner" && Database.GetUserMembership(userName) == "Administrator")
-                            {
-                                return;
-                            }
-                            Database.SetUserMembership(Victim, Rank);
-                            id = ConnectedUsers.FirstOrDefault(x => x.UserName.ToLower() == Victim.ToLower()).ConnectionID;
-                            Clients.Client(id).refreshClient();
-                        }
-                    }
-                }
-
                 else
                 {
-                    // /clear
-                    // Clears the whole ShoutBox
-                    if (message == "/clear")
+                    // /prune <User>
+                    //Pruning a user deletes ALL of their shouts
+                    if (message.StartsWith("/prune "))
                     {
-                        if (Database.GetUserMembership(userName) == "Owner" || Database.GetUserMembership(userName) == "Administrator")
+                        if (Database.GetUserMembership(userName) == "Owner" || Database.GetUserMembership(userName) == "Administrator" || Database.GetUserMembership(userName) == "Moderator")
                         {
-                            Clients.All.clearShoutBox();
-                            CurrentMessage.Clear();
-                            AddMessageinCache("SERVER", "ServerMessage", "red", "The Shout Box Has Bean Cleared", TimeStamp);
-                            Clients.All.messageReceived("SERVER", "ServerMessage", "red", "The Shout Box Has Been Cleared", TimeStamp);
-                            return;
-                        }
-                    }
+                            string victim = message.Remove(0, 7);
 
-                    //Say a message as any user
-                    if (message.StartsWith("/say "))
-                    {
-                        if (Database.GetUserMembership(userName) == "Owner" || Database.GetUserMembership(userName) == "Administrator")
-                        {
-                            string newinfo = message.Remove(0, 5);
-                            string newusername = newinfo.Split(';')[0];
-                            string newmessage = newinfo.Split(';')[1];
-                            switch (Database.GetUserMembership(newusername))
+                             //check if the user exist
+                            try
                             {
-                                case "Owner":
-                                    UserColor = OwnerColor;
-                                    break;
-                                case "Administrator":
-                                    UserColor = AdminColor;
-                                    break;
-                                case "Moderator":
-                                    UserColor = ModColor;
-                                    break;
-                                case "Premium":
-                                    UserColor = PremColor;
-                                    break;
-                                case "User":
-                                    UserColor = NonColor;
-                                    break;
-                                default:
-                                    UserColor = NonColor;
-                                    break;
+                                if (CurrentMessage.FirstOrDefault(x => x.UserName.ToLower() == victim.ToLower()).UserName.ToLower() != victim.ToLower())
+                                {
+                                    return;
+                                }
                             }
-                            userName = newusername;
-                            message = newmessage;
-                        }
-                    }
-
-                    //Sends everyone else to a picture
-                    if (message == "/anne")
-                    {
-                        if (Database.GetUserMembership(userName) == "Owner" || Database.GetUserMembership(userName) == "Administrator")
-                        {
-                            Clients.AllExcept(Context.ConnectionId).redirectClient("https://pics.example/image.jpg");
+                            catch (Exception)
+                            {
+                                Clients.Caller.messageReceived("ERROR", "ErrorMessage", "red", "User "+victim+" has no shouts or does not exist", TimeStamp);
+                                return;
+                            }
+                            var broadcastList = CurrentMessage.Where(x => x.UserName.ToLower() == victim.ToLower());
+                            foreach (MessageDetail messageToPrune in broadcastList)
+                            {
+                                Clients.All.pruneShouts(messageToPrune.ShoutID);
+                            }
+                            CurrentMessage.RemoveAll(x => x.UserName.ToLower() == victim.ToLower());
+                            AddMessageinCache("SERVER", "ServerMessage", "red", userName + " has cleared all of " + victim + "'s shouts", TimeStamp);
+                            Clients.All.messageReceived("SERVER", "ServerMessage", "red", userName + " has cleared all of " + victim + "'s shouts", TimeStamp);
                             return;
                         }
                     }
 
-                    if (message.StartsWith("/changename "))
+                    // /silence <User>
+                    if (message.StartsWith("/silence "))
                     {
-                        if (Database.GetUserMembership(userName) == "Owner1")
+                        if (Database.GetUserMembership(userName) == "Owner" || Database.GetUserMembership(userName) == "Administrator" || Database.GetUserMembership(userName) == "Moderator")
                         {
-                            string victim = message.Remove(0, 12);
-                            string newname = victim.Split(';')[0];
-                            string oldname = victim.Split(';')[1];
-                            if (newname.ToLower() == "siteowner")
+                            string victim = message.Remove(0, 9);
+
+
+                            if (victim.ToLower() == "siteowner")
                             {
                                 return;
                             }
-                            if (Database.SetUserUsername(newname, oldname) == "1")
+                            if (Database.GetUserMembership(victim) == "Owner" || Database.GetUserMembership(victim) == "Administrator")
                             {
-                                Clients.All.messageReceived("ERROR", "ErrorMessage", "red", "The username " + oldname + " is already in use", TimeStamp);
+                                return;
                             }
-                            return;
+                            if (Database.CheckSilence(victim) == "1")
+                            {
+                                Clients.Caller.messageReceived("ERROR", "ErrorMessage", "red", victim + " is already silenced", TimeStamp);
+                            }
+                            else if (Database.SilenceUser(victim, 1) == "1")
+                            {
+                                Clients.Caller.messageReceived("ERROR", "ErrorMessage", "red", victim + " does not exist", TimeStamp);
+                            }
+                            else
+                            {
+                                AddMessageinCache("SERVER", "ServerMessage", "red", userName + " has silenced the user " + victim, TimeStamp);
+                                Clients.All.messageReceived("SERVER", "ServerMessage", "red", userName + " has silenced the user " + victim, TimeStamp);
+                            }
                         }
                     }
 
-                    //prevent spam
-                    if (message.Trim() == string.Empty)
-                        return;
-
-                    // limit the size of the string
-                    if (message.Length > 200)
-                        message = message.Substring(0, 200);
-
-                    message = HttpContext.Current.Server.HtmlEncode(message);
-
-                    //Check for Silences
-                    if (Database.CheckSilence(userName) == "1")
+                    else if (message.StartsWith("/unsilence "))
                     {
-                        return;
+                        if (Database.GetUserMembership(userName) == "Owner" || Database.GetUserMembership(userName) == "Administrator" || Database.GetUserMembership(userName) == "Moderator")
+                        {
+                            string victim = message.Remove(0, 11);
+                            if (Database.GetUserMembership(victim) == "Owner" || Database.GetUserMembership(victim) == "Administrator")
+                            {
+                                return;
+                            }
+                            if (Database.CheckSilence(victim) == "0")
+                            {
+                                Clients.Caller.messageReceived("ERROR", "ErrorMessage", "red", victim + " is not silenced", TimeStamp);
+                            }
+                            else if (Database.SilenceUser(victim, 1) == "1")
+                            {
+                                Clients.Caller.messageReceived("ERROR", "ErrorMessage", "red", victim + " does not exist", TimeStamp);
+                            }
+                            else
+                            {
+                                Database.SilenceUser(victim, 0);
+                                AddMessageinCache("SERVER", "ServerMessage", "red", userName + " has unsilenced the user " + victim, TimeStamp);
+                                Clients.All.messageReceived("SERVER", "ServerMessage", "red", userName + " has unsilenced the user " + victim, TimeStamp);
+                            }
+                        }
                     }
 
-                    //Checks for links
-                    message = FormatURLs(message);
+                    // /ban <User>
+                    else if (message.StartsWith("/ban "))
+                    {
+                        if (Database.GetUserMembership(userName) == "Owner" || Database.GetUserMembership(userName) == "Administrator" || Database.GetUserMembership(userName) == "Moderator")
+                        {
+                            string victim = message.Remove(0, 5);
 
-                    //Look for smilies
-                    message = FormatSmilies(message);
+                            if (victim.ToLower() == "siteowner")
+                            {
+                                return;
+                            }
+                            if (Database.GetUserMembership(victim) == "Owner" || Database.GetUserMembership(victim) == "Administrator")
+                            {
+                                return;
+                            }
 
-                    AddMessageinCache(userName, ShoutID, UserColor, message, TimeStamp);
 
-                    //Display Shout to all clients
-                    Clients.All.messageReceived(userName, ShoutID, UserColor, message, TimeStamp);
+                            if (Database.CheckBan(victim) == "1")
+                            {
+                                Clients.Caller.messageReceived("ERROR", "ErrorMessage", "red", victim + " is already banned", TimeStamp);
+                            }
+                            else if (Database.BanUser(victim, 1) == "1")
+                            {
+                                Clients.Caller.messageReceived("ERROR", "ErrorMessage", "red", victim + " does not exist", TimeStamp);
+                            }
+                            else
+                            {
+                                Database.BanUser(victim, 1);
+                                AddMessageinCache("SERVER", "ServerMessage", "red", userName + " has banned the user " + victim, TimeStamp);
+                                Clients.All.messageReceived("SERVER", "ServerMessage", "red", userName + " has banned the user " + victim, TimeStamp);
+                                Clients.Client(ConnectedUsers.FirstOrDefault(x => x.UserName.ToLower() == victim.ToLower()).ConnectionID).redirectClient("/Logout.aspx");
+                            }
+                        }
+                    }
+
+                    // /unban <User>
+                    else if (message.StartsWith("/unban "))
+                    {
+                        if (Database.GetUserMembership(userName) == "Owner" || Database.GetUserMembership(userName) == "Administrator" || Database.GetUserMembership(userName) == "Moderator")
+                        {
+                            string victim = message.Remove(0, 7);
+                            if (Database.GetUserMembership(victim) == "Owner" || Database.GetUserMembership(victim) == "Administrator")
+                            {
+                                return;
+                            }
+                            if (Database.CheckBan(victim) == "0")
+                            {
+                                Clients.Caller.messageReceived("ERROR", "ErrorMessage", "red", victim + " is not banned", TimeStamp);
+                            }
+                            else if (Database.BanUser(victim, 1) == "1")
+                            {
+                                Clients.Caller.messageReceived("ERROR", "ErrorMessage", "red", victim + " does not exist", TimeStamp);
+                            }
+                            else
+                            {
+                                // unbans the user
+                                Database.BanUser(victim, 0);
+                                AddMessageinCache("SERVER", "ServerMessage", "red", userName + " has unbanned the user " + victim, TimeStamp);
+                                Clients.All.messageReceived("SERVER", "ServerMessage", "red", userName + " has unbanned the user " + victim, TimeStamp);
+                            }
+                        }
+                    }
+
+                    //Change a users rank
+                    else if (message.StartsWith("/membership "))
+                    {
+                        if (Database.GetUserMembership(userName) == "Owner" || Database.GetUserMembership(userName) == "Administrator" || userName.ToLower() == "siteowner")
+                        {
+                            string Info = message.Remove(0, 12);
+                            string Victim = Info.Split(';')[0];
+                            string Rank = Info.Split(';')[1];
+                            string id = "";
+
+                            if (userName.ToLower() == "siteowner")
+                            {
+                                Database.SetUserMembership(Victim, Rank);
+                                id = ConnectedUsers.FirstOrDefault(x => x.UserName.ToLower() == Victim.ToLower()).ConnectionID;
+                                Clients.Client(id).refreshClient();
+                            }
+                            else
+                            {
+                                if (Victim.ToLower() == "siteowner" && userName.ToLower() != "siteowner")
+                                {
+                                    return;
+                                }
+                                if (Rank.ToLower() == "owner" && Database.GetUserMembership(userName) == "Administrator")
+                                {
+                                    return;
+                                }
+                                Database.SetUserMembership(Victim, Rank);
+                                id = ConnectedUsers.FirstOrDefault(x => x.UserName.ToLower() == Victim.ToLower()).ConnectionID;
+                                Clients.Client(id).refreshClient();
+                            }
+                        }
+                    }
+
+                    else
+                    {
+                        // /clear
+                        // Clears the whole ShoutBox
+                        if (message == "/clear")
+                        {
+                            if (Database.GetUserMembership(userName) == "Owner" || Database.GetUserMembership(userName) == "Administrator")
+                            {
+                                Clients.All.clearShoutBox();
+                                CurrentMessage.Clear();
+                                AddMessageinCache("SERVER", "ServerMessage", "red", "The Shout Box Has Bean Cleared", TimeStamp);
+                                Clients.All.messageReceived("SERVER", "ServerMessage", "red", "The Shout Box Has Been Cleared", TimeStamp);
+                                return;
+                            }
+                        }
+
+                        //Say a message as any user
+                        if (message.StartsWith("/say "))
+                        {
+                            if (Database.GetUserMembership(userName) == "Owner" || Database.GetUserMembership(userName) == "Administrator")
+                            {
+                                string newinfo = message.Remove(0, 5);
+                                string newusername = newinfo.Split(';')[0];
+                                string newmessage = newinfo.Split(';')[1];
+                                switch (Database.GetUserMembership(newusername))
+                                {
+                                    case "Owner":
+                                        UserColor = OwnerColor;
+                                        break;
+                                    case "Administrator":
+                                        UserColor = AdminColor;
+                                        break;
+                                    case "Moderator":
+                                        UserColor = ModColor;
+                                        break;
+                                    case "Premium":
+                                        UserColor = PremColor;
+                                        break;
+                                    case "User":
+                                        UserColor = NonColor;
+                                        break;
+                                    default:
+                                        UserColor = NonColor;
+                                        break;
+                                }
+                                userName = newusername;
+                                message = newmessage;
+                            }
+                        }
+
+                        //Sends everyone else to a picture
+                        if (message == "/anne")
+                        {
+                            if (Database.GetUserMembership(userName) == "Owner" || Database.GetUserMembership(userName) == "Administrator")
+                            {
+                                Clients.AllExcept(Context.ConnectionId).redirectClient("https://pics.example/image.jpg");
+                                return;
+                            }
+                        }
+
+                        if (message.StartsWith("/changename "))
+                        {
+                            if (Database.GetUserMembership(userName) == "Owner1")
+                            {
+                                string victim = message.Remove(0, 12);
+                                string newname = victim.Split(';')[0];
+                                string oldname = victim.Split(';')[1];
+                                if (newname.ToLower() == "siteowner")
+                                {
+                                    return;
+                                }
+                                if (Database.SetUserUsername(newname, oldname) == "1")
+                                {
+                                    Clients.All.messageReceived("ERROR", "ErrorMessage", "red", "The username " + oldname + " is already in use", TimeStamp);
+                                }
+                                return;
+                            }
+                        }
+
+                        //prevent spam
+                        if (message.Trim() == string.Empty)
+                            return;
+
+                        // limit the size of the string
+                        if (message.Length > 200)
+                            message = message.Substring(0, 200);
+
+                        message = HttpContext.Current.Server.HtmlEncode(message);
+
+                        //Check for Silences
+                        if (Database.CheckSilence(userName) == "1")
+                        {
+                            return;
+                        }
+
+                        //Checks for links
+                        message = FormatURLs(message);
+
+                        //Look for smilies
+                        message = FormatSmilies(message);
+
+                        AddMessageinCache(userName, ShoutID, UserColor, message, TimeStamp);
+
+                        //Display Shout to all clients
+                        Clients.All.messageReceived(userName, ShoutID, UserColor, message, TimeStamp);
+                    }
+                    #endregion
                 }
-                #endregion
             }
         }
 
@@ -437,30 +451,33 @@ namespace BelmeRel
 
         public void ShoutEdit(string Message,string ShoutID, string Username)
         {
-            string ConnectID = ConnectedUsers.FirstOrDefault(x => x.UserName.ToLower() == Username.ToLower()).ConnectionID;
-            
-            if (Context.ConnectionId == ConnectID)
+            lock (ConnectedUsers)
             {
-                string SHA = Security.CreateSHAHash(Database.GetUserID(Username) + Username, "<cookie-id-salt>");
-                var regex = new Regex("(?:[^a-z0-9 ]|(?<=['\"])s)", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
-                SHA = regex.Replace(SHA, String.Empty);
-                if (ShoutID.Contains(SHA) || Database.GetUserMembership(Username) == "Owner")
+                string ConnectID = ConnectedUsers.FirstOrDefault(x => x.UserName.ToLower() == Username.ToLower()).ConnectionID;
+            
+                if (Context.ConnectionId == ConnectID)
                 {
-                    if (Message.Trim() == string.Empty) { return; }
-                    Message = HttpContext.Current.Server.HtmlEncode(Message);
-                    //Check for link (IN SHOUTS NOT NAMES!)
-                    Message = FormatURLs(Message);
+                    string SHA = Security.CreateSHAHash(Database.GetUserID(Username) + Username, "<cookie-id-salt>");
+                    var regex = new Regex("(?:[^a-z0-9 ]|(?<=['\"])s)", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
+                    SHA = regex.Replace(SHA, String.Empty);
+                    if (ShoutID.Contains(SHA) || Database.GetUserMembership(Username) == "Owner")
+                    {
+                        if (Message.Trim() == string.Empty) { return; }
+                        Message = HttpContext.Current.Server.HtmlEncode(Message);
+                        //Check for link (IN SHOUTS NOT NAMES!)
+                        Message = FormatURLs(Message);
 
-                    //Format smilies (IN SHOUTS NOT NAMES!)
-                    Message = FormatSmilies(Message);
+                        //Format smilies (IN SHOUTS NOT NAMES!)
+                        Message = FormatSmilies(Message);
 
-                    var FindShout = CurrentMessage.FirstOrDefault(x => x.ShoutID == ShoutID);
+                        var FindShout = CurrentMessage.FirstOrDefault(x => x.ShoutID == ShoutID);
 
-                    //change only the desired shout
-                    if (FindShout != null)
-                        FindShout.Message = Message;
+                        //change only the desired shout
+                        if (FindShout != null)
+                            FindShout.Message = Message;
 
-                    Clients.All.allClientsEditShout(Message, ShoutID);
+                        Clients.All.allClientsEditShout(Message, ShoutID);
+                    }
                 }
             }
         }
