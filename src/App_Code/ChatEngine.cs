@@ -114,9 +114,7 @@ namespace BelmeRel
             lock (ConnectedUsers)
             {
                 //User Color
-                string UserColor;
-                var item = ConnectedUsers.FirstOrDefault(x => x.ConnectionID == Context.ConnectionId).UserColor;
-                UserColor = item;
+                string UserColor = ConnectedUsers.FirstOrDefault(x => x.ConnectionID == Context.ConnectionId).UserColor;
                 userName = ConnectedUsers.FirstOrDefault(x => x.ConnectionID == Context.ConnectionId).UserName;
 
                 //stamp for time
@@ -481,8 +479,6 @@ namespace BelmeRel
                 }
             }
         }
-        #region formatAndDisplay
-
         #region FormatAndDisplay
         public string FormatURLs(string Message)
         {
@@ -527,7 +523,6 @@ namespace BelmeRel
             if (CurrentMessage.Count > 20)
                 CurrentMessage.RemoveAt(0);
         }
-        #endregion
         #endregion
     }
 }
