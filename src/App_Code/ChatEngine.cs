@@ -114,8 +114,9 @@ namespace BelmeRel
             lock (ConnectedUsers)
             {
                 //User Color
-                string UserColor = ConnectedUsers.FirstOrDefault(x => x.ConnectionID == Context.ConnectionId).UserColor;
-                userName = ConnectedUsers.FirstOrDefault(x => x.ConnectionID == Context.ConnectionId).UserName;
+                var caller = ConnectedUsers.FirstOrDefault(x => x.ConnectionID == Context.ConnectionId);
+                string UserColor = caller.UserColor;
+                userName = caller.UserName;
 
                 //stamp for time
                 var TimeStamp = DateTime.Now.ToString("HH:mm");
